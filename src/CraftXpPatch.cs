@@ -1,0 +1,35 @@
+using HarmonyLib;
+using UnityEngine;
+
+namespace LorsaVel.Talented
+{
+    [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
+    internal static class CraftXpPatch
+    {
+        // Prefix and finalizer bracket all of DoCrafting: the finalizer runs
+        // on a craft that throws mid-way too, so the bracket can never be left
+        // open behind us.
+        private static void Prefix(InventoryGui __instance)
+        {
+            CraftXp.BeforeCrafting(__instance);
+        }
+
+        private static void Finalizer()
+        {
+            CraftXp.AfterCrafting();
+        }
+    }
+
+    [HarmonyPatch(typeof(Player), nameof(Player.RaiseSkill))]
+    internal static class PlayerRaiseSkillPatch
+    {
+        /// <summary>
+        /// Every RaiseSkill call passes through here, for any skill. The amount is taken by ref, so
+        /// whatever CraftXp.Scale does changes what RaiseSkill actually adds.
+        /// </summary>
+        private static void Prefix(ref float value)
+        {
+            CraftXp.Scale(ref value);
+        }
+    }
+}
