@@ -112,6 +112,7 @@ public static class Host
     /// <summary>An item prefab in the item database.</summary>
     public static GameObject Item(string name, Action<ItemDrop.ItemData.SharedData> setup)
     {
+        if (ObjectDB.instance.GetItemPrefab(name) != null) return ObjectDB.instance.GetItemPrefab(name);
         GameObject prefab = Prefab(name);
         ItemDrop drop = prefab.AddComponent<ItemDrop>();
         setup(drop.m_itemData.m_shared);
