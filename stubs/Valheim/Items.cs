@@ -114,9 +114,11 @@ public class Inventory
     }
 
     /// <summary>Fills the partial stacks of the same item first, then takes a free slot.</summary>
-    public bool AddItem(ItemDrop.ItemData item) => AddItem(item, new Vector2i(-1, -1));
+    public bool AddItem(ItemDrop.ItemData item) => Add(item, new Vector2i(-1, -1));
 
-    public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
+    public bool AddItem(ItemDrop.ItemData item, Vector2i pos) => Add(item, pos);
+
+    bool Add(ItemDrop.ItemData item, Vector2i pos)
     {
         ItemDrop.ItemData free;
         while (item.m_stack > 0 && (free = FindFreeStackItem(item.m_shared.m_name, item.m_quality, item.m_worldLevel)) != null)
