@@ -21,6 +21,9 @@ namespace Talented.Tests
             foreach (var entry in Host.Plugin.Config.Values) entry.BoxedValue = entry.DefaultValue;
             MessageHud.instance.m_shown.Clear();
             Host.Console.m_chatBuffer.Clear();
+            InventoryGui.instance.m_craftRecipe = null;
+            InventoryGui.instance.m_craftUpgradeItem = null;
+            InventoryGui.instance.m_craftBonusChance = 0.1f;
             UnityEngine.Random.InitState(7);
             Time.time = 0f;
         }
