@@ -76,6 +76,34 @@ namespace LorsaVel.Talented
             }
         }
 
+        /// <summary>
+        /// Each ore or fuel the local player puts into a smelter, kiln, furnace, refinery, windmill or
+        /// spinning wheel raises Crafting by StationCraftXp, scaled against the skill's own step the way
+        /// an ordinary craft gains that step.
+        /// </summary>
+        internal static void StationLoaded(Humanoid user, bool added)
+        {
+            Player player = Player.m_localPlayer;
+            if (!added || player == null || user != player || !TalentedPlugin.Settings.CraftingEnabled.Value)
+            {
+                return;
+            }
+            float wanted = TalentedPlugin.Settings.StationCraftXp.Value;
+            float step = StepOf(Skills.SkillType.Crafting);
+            // 0 pays nothing, and without a step (-1) there is nothing to scale against.
+            if (wanted <= 0f || step <= 0f)
+            {
+                return;
+            }
+            // For example, 0.2 wanted at a step of 0.25 raises with a factor of 0.8.
+            player.RaiseSkill(Skills.SkillType.Crafting, wanted / step);
+
+            if (TalentedPlugin.Settings.LogBonusRolls.Value)
+            {
+                TalentedPlugin.Log.LogInfo($"craftxp: station loaded, Crafting raised by {wanted:0.##}, factor x{wanted / step:0.##}");
+            }
+        }
+
         /// <summary>m_increseStep of a skill from the local player's table, -1 without one.</summary>
         internal static float StepOf(Skills.SkillType type)
         {

@@ -32,4 +32,25 @@ namespace LorsaVel.Talented
             CraftXp.Scale(ref value);
         }
     }
+
+    /// <summary>
+    /// Loading ore into a smelting station; only a load the game accepted returns true.
+    /// </summary>
+    [HarmonyPatch(typeof(Smelter), "OnAddOre")]
+    internal static class SmelterAddOrePatch
+    {
+        private static void Postfix(Humanoid user, bool __result)
+        {
+            CraftXp.StationLoaded(user, __result);
+        }
+    }
+
+    [HarmonyPatch(typeof(Smelter), "OnAddFuel")]
+    internal static class SmelterAddFuelPatch
+    {
+        private static void Postfix(Humanoid user, bool __result)
+        {
+            CraftXp.StationLoaded(user, __result);
+        }
+    }
 }
