@@ -9,7 +9,7 @@ namespace Talented.Tests
         {
             GameObject prefab = Host.Prefab(name);
             prefab.AddComponent<ZNetView>();
-            prefab.AddComponent<Piece>().m_name = "$piece_" + name;
+            prefab.AddComponent<Piece>();
             prefab.AddComponent<WearNTear>();
             if (fire)
             {

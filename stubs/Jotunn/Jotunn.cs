@@ -19,8 +19,8 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VanillaClientOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { ClientMustHaveMod }
+    public enum VersionStrictness { Minor }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibility : Attribute

@@ -80,10 +80,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Mouse0 = 323,
-        LeftShift = 304,
         LeftAlt = 308,
-        LeftControl = 306,
     }
 
     /// <summary>The keys held down, set by the host's part.</summary>

@@ -19,7 +19,7 @@ public class HitData
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe;
     }
 
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+    public enum DamageModifier { Normal, Immune, Ignore }
 
     public struct DamageModifiers
     {
@@ -32,7 +32,6 @@ public class HitData
 
 public class Character : MonoBehaviour
 {
-    public string m_name = "";
     public bool m_boss;
     public float m_health = 10f;
     public int m_level = 1;

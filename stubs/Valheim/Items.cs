@@ -21,9 +21,8 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs,
-            Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish,
-            TwoHandedWeaponLeft, AmmoNonEquipable,
+            Material, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs, Hands, TwoHandedWeapon, Shoulder,
+            Attach_Atgeir, TwoHandedWeaponLeft,
         }
 
         public class SharedData
@@ -200,7 +199,6 @@ public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
-    public List<Recipe> m_recipes = new List<Recipe>();
 
     public void Awake() { instance = this; }
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i != null && i.name == name);

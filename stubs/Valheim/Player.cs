@@ -10,7 +10,7 @@ public class Player : Humanoid
     public static Player m_localPlayer;
 
     public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, MoreSpace, NeedCultivated }
-    public enum Stats { Deaths, Builds, TreasureFound, HousesFound }
+    public enum Stats { TreasureFound, HousesFound }
 
     public class Food
     {

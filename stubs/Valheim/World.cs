@@ -43,6 +43,16 @@ public class DropTable
     {
         foreach (GameObject item in items) ItemDrop.DropItem(item, 1, position);
     }
+
+    /// <summary>Takes the damage off the health; at none left the thing drops its table and goes.</summary>
+    public static void Break(Component thing, ref float health, float damage, DropTable table)
+    {
+        if (health <= 0f) return;
+        health -= damage;
+        if (health > 0f) return;
+        Drop(table.GetDropList(), thing.transform.position);
+        UnityEngine.Object.Destroy(thing.gameObject);
+    }
 }
 
 public class DropOnDestroyed : MonoBehaviour
@@ -58,14 +68,7 @@ public class TreeBase : MonoBehaviour
 
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
 
-    public void RPC_Damage(long sender, HitData hit)
-    {
-        if (m_health <= 0f) return;
-        m_health -= hit.GetTotalDamage();
-        if (m_health > 0f) return;
-        DropTable.Drop(m_dropWhenDestroyed.GetDropList(), transform.position);
-        UnityEngine.Object.Destroy(gameObject);
-    }
+    public void RPC_Damage(long sender, HitData hit) => DropTable.Break(this, ref m_health, hit.GetTotalDamage(), m_dropWhenDestroyed);
 }
 
 public class TreeLog : MonoBehaviour
@@ -117,14 +120,7 @@ public class MineRock5 : MonoBehaviour
 
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
 
-    public void RPC_Damage(long sender, HitData hit)
-    {
-        if (m_health <= 0f) return;
-        m_health -= hit.m_damage.m_pickaxe + hit.m_damage.m_blunt;
-        if (m_health > 0f) return;
-        DropTable.Drop(m_dropItems.GetDropList(), transform.position);
-        UnityEngine.Object.Destroy(gameObject);
-    }
+    public void RPC_Damage(long sender, HitData hit) => DropTable.Break(this, ref m_health, hit.m_damage.m_pickaxe + hit.m_damage.m_blunt, m_dropItems);
 }
 
 public class MineRock : MonoBehaviour
@@ -134,14 +130,7 @@ public class MineRock : MonoBehaviour
 
     public void Damage(HitData hit) => RPC_Hit(0L, hit, 0);
 
-    public void RPC_Hit(long sender, HitData hit, int area)
-    {
-        if (m_health <= 0f) return;
-        m_health -= hit.m_damage.m_pickaxe + hit.m_damage.m_blunt;
-        if (m_health > 0f) return;
-        DropTable.Drop(m_dropItems.GetDropList(), transform.position);
-        UnityEngine.Object.Destroy(gameObject);
-    }
+    public void RPC_Hit(long sender, HitData hit, int area) => DropTable.Break(this, ref m_health, hit.m_damage.m_pickaxe + hit.m_damage.m_blunt, m_dropItems);
 }
 
 public class Pickable : MonoBehaviour
@@ -190,7 +179,6 @@ public class PickableItem : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "";
     public Sprite m_icon;
     public bool m_cultivatedGroundOnly;
     public Requirement[] m_resources = new Requirement[0];
@@ -235,7 +223,7 @@ public class Plant : MonoBehaviour
 public class Heightmap : MonoBehaviour
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { Meadows = 1, Mountain = 4 }
 
     readonly List<KeyValuePair<Vector3, float>> m_cultivated = new List<KeyValuePair<Vector3, float>>();
 
