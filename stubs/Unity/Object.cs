@@ -106,6 +106,7 @@ namespace UnityEngine
             return clone;
         }
 
+        /// <summary>At once, delay or not: the stand-in keeps no frame loop to wait on.</summary>
         public static void Destroy(Object obj, float t = 0f) => DestroyImmediate(obj);
 
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
