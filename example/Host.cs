@@ -44,7 +44,7 @@ public static class Host
         hud.m_foodTime = new[] { game.AddComponent<TMPro.TMP_Text>(), game.AddComponent<TMPro.TMP_Text>(), game.AddComponent<TMPro.TMP_Text>() };
         foreach (string skill in SkillNames) Localization.instance.AddWord("English", "skill_" + skill.ToLowerInvariant(), skill);
 
-        Item("RawMeat", s => { s.m_name = "$item_meat_raw"; s.m_maxStackSize = 20; s.m_food = 5f; s.m_foodStamina = 5f; s.m_foodBurnTime = 600f; });
+        Item("RawMeat", s => { s.m_name = "$item_meat_raw"; s.m_maxStackSize = 20; });
         Item("CookedMeat", s => { s.m_name = "$item_meat_cooked"; s.m_maxStackSize = 20; s.m_food = 30f; s.m_foodStamina = 10f; s.m_foodBurnTime = 1200f; });
         Item("Raspberry", s => { s.m_name = "$item_raspberries"; s.m_maxStackSize = 50; s.m_food = 7f; s.m_foodStamina = 20f; s.m_foodBurnTime = 600f; });
         Localization.instance.AddWord("English", "item_meat_raw", "Raw meat");

@@ -227,13 +227,14 @@ namespace LorsaVel.Talented
         }
 
         /// <summary>
-        /// Records the local player's plateau on the station when they put food on it.
+        /// Records the local player's plateau on the station when they put something on it. What
+        /// comes off is checked for food where it is stamped.
         /// </summary>
         internal static void RecordCook(CookingStation station, Humanoid user, ItemDrop.ItemData item)
         {
             Player player = user as Player;
             // Only the local player's own cooking is recorded. Other clients record their own.
-            if (station == null || player == null || player != Player.m_localPlayer || !IsFood(item))
+            if (station == null || player == null || player != Player.m_localPlayer)
             {
                 return;
             }
