@@ -163,8 +163,10 @@ namespace LorsaVel.Talented
         private static void BlendCandidates(Inventory inventory, ItemDrop.ItemData sample,
             int arriving, float incoming)
         {
-            // Non-stackable foods and empty arrivals leave every stack as it is.
-            if (inventory == null || !IsFood(sample) || sample.m_shared.m_maxStackSize <= 1 || arriving <= 0)
+            // Non-stackable foods and empty arrivals leave every stack as it is. So does cooking
+            // switched off, when every plateau reads 0, so the stored ones come back with it.
+            if (inventory == null || !IsFood(sample) || sample.m_shared.m_maxStackSize <= 1 || arriving <= 0
+                || !TalentedPlugin.Settings.CookingEnabled.Value)
             {
                 return;
             }
@@ -174,8 +176,8 @@ namespace LorsaVel.Talented
             {
                 return;
             }
-            // Every matching partial stack is blended with the full arriving count. The count is
-            // not reduced from one stack to the next.
+            // The matching partial stacks are filled in order, as the game fills them, and each
+            // is blended with the share it takes.
             foreach (ItemDrop.ItemData held in inventory.GetAllItems())
             {
                 if (held.m_shared.m_name == sample.m_shared.m_name
@@ -190,6 +192,7 @@ namespace LorsaVel.Talented
                     {
                         continue;
                     }
+                    arriving -= moved;
                     float heldPlateau;
                     bool stamped = TryRead(held, out heldPlateau);
                     if (!stamped)
@@ -844,8 +847,11 @@ namespace LorsaVel.Talented
         private static void Prefix(Player __instance, ItemDrop.ItemData item)
         {
             // Runs before EatFood, so the value is stored when the food's totals are next
-            // computed. If eating fails, Prune drops it once no such food is active.
-            CookPlateau.BeforeEaten(__instance, item);
+            // computed. A portion the game refuses leaves the active food's value alone.
+            if (__instance.CanEat(item, false))
+            {
+                CookPlateau.BeforeEaten(__instance, item);
+            }
         }
 
         private static void Postfix(Player __instance, ItemDrop.ItemData item, bool __result)

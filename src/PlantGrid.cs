@@ -218,11 +218,12 @@ namespace LorsaVel.Talented {
     static private List<PlantCell> Resolve(Player player, Plant plant, List<Vector3> cells,
         Vector3 origin) {
       Piece piece = plant.GetComponent<Piece>();
-      Heightmap heightmap = Heightmap.FindHeightmap(origin);
       var result = new List<PlantCell>(cells.Count);
       foreach (Vector3 cell in cells) {
         Vector3 pos = cell;
         pos.y = ZoneSystem.instance.GetGroundHeight(cell);
+        // A cell past a zone border lies on the neighbouring zone's heightmap.
+        Heightmap heightmap = Heightmap.FindHeightmap(pos);
         var status = Player.PlacementStatus.Valid;
         // Cultivation is checked first, so a cell that fails both checks reports NeedCultivated.
         if ((piece != null) && piece.m_cultivatedGroundOnly

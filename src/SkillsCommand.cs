@@ -90,11 +90,11 @@ namespace LorsaVel.Talented {
         return text + "  maxed";
       }
       string next = string.Format("  next {0}",
-        Raises(def, level, Mathf.Floor(level) + 1f));
+        Raises(def, level, skill.m_accumulator, Mathf.Floor(level) + 1f));
       if (level < 50f) {
-        next += string.Format(", to 50 {0}", Raises(def, level, 50f));
+        next += string.Format(", to 50 {0}", Raises(def, level, skill.m_accumulator, 50f));
       }
-      return text + next + string.Format(", to 100 {0}", Raises(def, level, 100f));
+      return text + next + string.Format(", to 100 {0}", Raises(def, level, skill.m_accumulator, 100f));
     }
 
     // What the game asks for the next point at this level.
@@ -103,8 +103,9 @@ namespace LorsaVel.Talented {
       return Mathf.Pow(Mathf.Floor(level + 1f), 1.5f) * 0.5f + 0.5f;
     }
 
-    // Raises from this level to the target; -1 where a raise earns nothing.
-    static int Raises(Skills.SkillDef def, float level, float target) {
+    // Raises from this level, less the progress already made on it, to the
+    // target; -1 where a raise earns nothing.
+    static int Raises(Skills.SkillDef def, float level, float progress, float target) {
       float step = def.m_increseStep * Game.m_skillGainRate;
       // A step or gain rate of zero would never reach the target.
       if (step <= 0f) {
@@ -113,8 +114,9 @@ namespace LorsaVel.Talented {
       int raises = 0;
       for (float at = Mathf.Floor(level); at < target; at++) {
         // Each level's requirement is rounded up on its own, because raises come whole. At step
-        // 0.5, level 10 alone costs 38.
-        raises += Mathf.CeilToInt(Requirement(at) / step);
+        // 0.5, level 10 alone costs 38. The progress counts toward the current level only.
+        raises += Mathf.CeilToInt((Requirement(at) - progress) / step);
+        progress = 0f;
       }
       return raises;
     }

@@ -81,6 +81,7 @@ namespace Talented.Tests
         {
             Me.m_foods.Clear();
             Assert.True(Me.EatFood(Meat(1, 0.5f)));
+            Assert.False(Me.EatFood(Meat(1, 0.1f)));
             Assert.True(Me.EatFood(ObjectDB.instance.GetItemPrefab("Raspberry").GetComponent<ItemDrop>().m_itemData));
             Me.UpdateFood(500f, false);
             Me.GetTotalFoodValue(out float hp, out float stamina, out float eitr);

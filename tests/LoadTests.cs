@@ -39,11 +39,12 @@ namespace Talented.Tests
         [Fact]
         public void SkillsListsEachSkillWithItsExemptionAndProgress()
         {
+            Me.GetSkills().GetSkill(Skills.SkillType.Swords).m_accumulator = 40f;
             Host.Run("talented_skills");
             var lines = Host.Console.m_chatBuffer;
             Assert.StartsWith("talented_skills: skill gain x1, skill loss x1", lines[0]);
             Assert.Contains("  Cooking - Cooking [exempt]  lv 50  0/182.6  step 1  next 183, to 100 16675", lines);
-            Assert.Contains(lines, l => l.StartsWith("  Swords - Swords  lv 20"));
+            Assert.Contains("  Swords - Swords  lv 20  40/48.6  step 1  next 9, to 50 3233, to 100 19908", lines);
             Assert.Contains("  -- modded --", lines);
             Assert.Contains(lines, l => l.EndsWith(" - Pathfinding  unused, step 1"));
         }

@@ -89,6 +89,16 @@ namespace Talented.Tests
             Frame(new Vector3(0f, 0f, 27.5f), place: true);
             Assert.Equal(2, Planted().Length);
             Assert.All(Planted(), p => Assert.True(Utils.DistanceXZ(p.transform.position, new Vector3(0f, 0f, 20f)) <= 8f));
+
+            // Across a zone border each cell is checked on its own zone's ground.
+            foreach (Plant plant in Planted()) Object.Destroy(plant.gameObject);
+            Heightmap.FindHeightmap(Vector3.zero).Cultivate(new Vector3(0f, 0f, 31f), 1.5f);
+            var next = new GameObject("Heightmap").AddComponent<Heightmap>();
+            next.transform.position = new Vector3(0f, 0f, 64f);
+            next.Cultivate(new Vector3(0f, 0f, 33f), 1.5f);
+            Me.m_stamina = 50f;
+            Frame(new Vector3(0f, 0f, 31f), place: true);
+            Assert.Equal(6, Planted().Length);
         }
 
         [Fact]

@@ -83,15 +83,24 @@ public class Player : Humanoid
 
     public List<Food> GetFoods() => m_foods;
 
-    public bool EatFood(ItemDrop.ItemData item)
+    /// <summary>A food still more than half full can't be eaten again; one past that is topped up.</summary>
+    public bool CanEat(ItemDrop.ItemData item, bool showMessages)
     {
         ItemDrop.ItemData.SharedData shared = item.m_shared;
         if (shared.m_foodBurnTime <= 0f) return false;
-        string name = item.m_dropPrefab != null ? item.m_dropPrefab.name : shared.m_name;
+        Food same = m_foods.FirstOrDefault(f => f.m_name == FoodName(item));
+        if (same != null) return same.m_time <= shared.m_foodBurnTime / 2f;
+        return m_foods.Count < 3;
+    }
+
+    static string FoodName(ItemDrop.ItemData item) => item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
+
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        ItemDrop.ItemData.SharedData shared = item.m_shared;
+        if (!CanEat(item, false)) return false;
+        string name = FoodName(item);
         Food same = m_foods.FirstOrDefault(f => f.m_name == name);
-        // A food still more than half full can't be eaten again; one past that is topped up.
-        if (same != null && same.m_time > shared.m_foodBurnTime / 2f) return false;
-        if (same == null && m_foods.Count >= 3) return false;
         if (same == null) m_foods.Add(same = new Food { m_name = name });
         same.m_item = item;
         same.m_time = shared.m_foodBurnTime;

@@ -227,7 +227,9 @@ public class Heightmap : MonoBehaviour
 
     readonly List<KeyValuePair<Vector3, float>> m_cultivated = new List<KeyValuePair<Vector3, float>>();
 
-    public static Heightmap FindHeightmap(Vector3 point) => FindObjectsOfType<Heightmap>().FirstOrDefault();
+    /// <summary>The heightmap of the 64 m zone around its position that holds the point.</summary>
+    public static Heightmap FindHeightmap(Vector3 point) => FindObjectsOfType<Heightmap>().FirstOrDefault(h =>
+        Mathf.Abs(point.x - h.transform.position.x) <= 32f && Mathf.Abs(point.z - h.transform.position.z) <= 32f);
 
     public void Cultivate(Vector3 center, float radius) => m_cultivated.Add(new KeyValuePair<Vector3, float>(center, radius));
     public bool IsCultivated(Vector3 worldPos) => m_cultivated.Any(c => Utils.DistanceXZ(c.Key, worldPos) <= c.Value);
