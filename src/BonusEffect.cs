@@ -24,7 +24,7 @@ namespace LorsaVel.Talented
         {
             try
             {
-                s_bundle = loadBundle();
+                s_bundle = LoadBundle();
                 s_prefab = s_bundle == null ? null : s_bundle.LoadAsset<GameObject>(PrefabName);
             }
             catch (Exception ex)
@@ -40,13 +40,13 @@ namespace LorsaVel.Talented
 
             // Network components are removed so that a local Instantiate makes a purely local
             // object.
-            strip(s_prefab);
-            s_lifetime = lifetimeOf(s_prefab);
+            Strip(s_prefab);
+            s_lifetime = LifetimeOf(s_prefab);
 
             TalentedPlugin.Log.LogInfo($"bonus effect: {PrefabName}, cleaned up after {s_lifetime:0.#}s");
         }
 
-        private static AssetBundle loadBundle()
+        private static AssetBundle LoadBundle()
         {
             Assembly self = Assembly.GetExecutingAssembly();
             string name = null;
@@ -85,7 +85,7 @@ namespace LorsaVel.Talented
             }
         }
 
-        private static void strip(GameObject prefab)
+        private static void Strip(GameObject prefab)
         {
             foreach (ZSyncTransform sync in prefab.GetComponentsInChildren<ZSyncTransform>(true))
                 UnityEngine.Object.DestroyImmediate(sync, true);
@@ -94,7 +94,7 @@ namespace LorsaVel.Talented
                 UnityEngine.Object.DestroyImmediate(view, true);
         }
 
-        private static float lifetimeOf(GameObject prefab)
+        private static float LifetimeOf(GameObject prefab)
         {
             float lifetime = 0f;
             foreach (ParticleSystem ps in prefab.GetComponentsInChildren<ParticleSystem>(true))
@@ -153,10 +153,10 @@ namespace LorsaVel.Talented
                 return;
 
             foreach (GameObject instance in spawned)
-                silence(instance);
+                Silence(instance);
         }
 
-        private static void silence(GameObject instance)
+        private static void Silence(GameObject instance)
         {
             if (instance == null)
                 return;
