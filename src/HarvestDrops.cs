@@ -88,7 +88,7 @@ namespace LorsaVel.Talented
 
                     // Each roll is a full, fresh pass through the game's table.
                     foreach (GameObject item in table.GetDropList())
-                        if (Visible(item)) candidates.Add(item);
+                        if (Eligible(item)) candidates.Add(item);
                 }
             }
             finally { s_rolling = false; }
@@ -211,13 +211,13 @@ namespace LorsaVel.Talented
             NameList split = TalentedPlugin.Settings.MiningByProducts;
             if (split.IsEmpty) return false;
 
-            // Only vanilla's part needs the Visible check, because the candidates were already
+            // Only vanilla's part needs the Eligible check, because the candidates were already
             // filtered by it.
             for (int i = 0; i < vanillaCount; i++)
             {
                 GameObject item = result[i];
                 // Excluded or non-item drops in vanilla's part do not make a swing mixed.
-                if (Visible(item) && !split.Contains(item.name)) return true;
+                if (Eligible(item) && !split.Contains(item.name)) return true;
             }
 
             foreach (GameObject item in candidates)
@@ -227,7 +227,7 @@ namespace LorsaVel.Talented
         }
 
         // Only real items that are not on the stage's exclusion list are copied.
-        private static bool Visible(GameObject prefab)
+        private static bool Eligible(GameObject prefab)
         {
             // A prefab without an ItemDrop is never copied.
             if (prefab == null || prefab.GetComponent<ItemDrop>() == null) return false;
@@ -265,8 +265,8 @@ namespace LorsaVel.Talented
 
     // --- Hitting things ----------------------------------------------------
     //
-    // Each bar is up for exactly one servicing call, with the stage the call
-    // stands for.
+    // Each patch opens the harvest for exactly one patched call, with the
+    // stage the call stands for.
 
     [HarmonyPatch(typeof(TreeBase), "RPC_Damage")]
     internal static class TreeBaseDamagePatch
