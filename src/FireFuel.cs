@@ -65,7 +65,7 @@ namespace LorsaVel.Talented
 
     internal static class FireFuel
     {
-        private const string CraftingKey = "talented.craftingAtBuilding";
+        private const string CraftingKey = BuildWear.SkillKey;
 
         private static string s_raw;
         private static readonly List<string> s_excluded = new List<string>();

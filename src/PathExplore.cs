@@ -55,7 +55,7 @@ namespace LorsaVel.Talented
 
             int points = Mathf.FloorToInt(s_pixels / tilesPerPoint);
             s_pixels -= points * tilesPerPoint;
-            PathSkill.Raise(points * 1f, string.Format("{0:0.##}% of the map", points * 0.01f));
+            PathSkill.Raise(points * PathSkill.ExploreGain, string.Format("{0:0.##}% of the map", points * 0.01f));
         }
 
         private static void ReportMap(Minimap map)

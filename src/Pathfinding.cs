@@ -82,17 +82,17 @@ namespace LorsaVel.Talented
             if (Holds<OfferingBowl>(location, pos))
             {
                 kind = "altar";
-                reward = 50f;
+                reward = PathSkill.AltarGain;
             }
             else if (location.m_hasInterior)
             {
                 kind = "dungeon";
-                reward = 15f;
+                reward = PathSkill.DungeonGain;
             }
             else
             {
                 kind = "location";
-                reward = 5f;
+                reward = PathSkill.LocationGain;
             }
 
             // Rewards only when PathSkill.FirstTime allows it for this kind and position.
@@ -183,7 +183,7 @@ namespace LorsaVel.Talented
 
         internal static void Treasure()
         {
-            PathSkill.Raise(5f, "a treasure chest");
+            PathSkill.Raise(PathSkill.ChestGain, "a treasure chest");
         }
 
         internal static void Runestone(RuneStone stone)
@@ -192,7 +192,7 @@ namespace LorsaVel.Talented
             {
                 return;
             }
-            PathSkill.Raise(20f, "a runestone");
+            PathSkill.Raise(PathSkill.RunestoneGain, "a runestone");
         }
 
         internal static void Vegvisir(Vegvisir stone)
@@ -201,7 +201,7 @@ namespace LorsaVel.Talented
             {
                 return;
             }
-            PathSkill.Raise(25f, "a vegvisir");
+            PathSkill.Raise(PathSkill.VegvisirGain, "a vegvisir");
         }
     }
 
