@@ -44,20 +44,19 @@ namespace LorsaVel.Talented
                 return;
             }
 
-            float wanted = Gain;
             float step = StepOf(skill);
             // Gain is only ever raised. A step of Gain or more, or a missing step (-1), leaves it
             // unscaled.
-            if (step <= 0f || wanted <= step)
+            if (step <= 0f || Gain <= step)
             {
                 return;
             }
             // For example, a step of 0.25 gives a factor of 4.
-            s_factor = wanted / step;
+            s_factor = Gain / step;
 
             if (TalentedPlugin.Settings.LogBonusRolls.Value)
             {
-                TalentedPlugin.Log.LogInfo($"craftxp: {shared.m_name} ({shared.m_itemType}) raises {skill} by {wanted:0.##} " +
+                TalentedPlugin.Log.LogInfo($"craftxp: {shared.m_name} ({shared.m_itemType}) raises {skill} by {Gain:0.##} " +
                                            $"instead of {step:0.##}, factor x{s_factor:0.##}");
             }
         }

@@ -80,7 +80,7 @@ namespace LorsaVel.Talented
             if (pickable.m_stack > 0) return pickable.m_stack;
             var data = pickable.m_itemPrefab.m_itemData;
             // Never less than one, even when the prefab has no item data or a zero stack.
-            return (object)data != null ? Mathf.Max(1, data.m_stack) : 1;
+            return data != null ? Mathf.Max(1, data.m_stack) : 1;
         }
 
         private static void Pay(GameObject prefab, Vector3 at, int amount)

@@ -43,8 +43,7 @@ namespace LorsaVel.Talented
             float planted = zInstanceData.GetFloat(SkillKey, -1f);
             if (planted < 0f) return; // not one of this mod's plants, vanilla behaviour
 
-            var enabled = TalentedPlugin.Settings.PlantingEnabled.Value;
-            if (!enabled) return;
+            if (!TalentedPlugin.Settings.PlantingEnabled.Value) return;
 
             // -1 sets every bit, so the plant's biome requirement matches any biome.
             if (planted >= TalentedPlugin.Settings.PlantAnyBiomeAt.Value)

@@ -42,11 +42,10 @@ namespace LorsaVel.Talented {
       Vector3 across = rotation * Vector3.left * pitch;
       Vector3 deep = rotation * Vector3.forward * pitch;
       // The origin is cell (0,0), and the pattern runs to the left and forward from it.
-      Vector3 corner = origin;
       var cells = new List<Vector3>(shape.Cells);
       for (int j = 0; j < shape.Deep; j++) {
         for (int i = 0; i < shape.Across; i++) {
-          cells.Add(corner + across * i + deep * j);
+          cells.Add(origin + across * i + deep * j);
         }
       }
       // This is set again on every build, so it is false whenever snapping is off or finds no
