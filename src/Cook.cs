@@ -482,9 +482,8 @@ namespace LorsaVel.Talented
 
         internal static void AfterCraftedAdded(Inventory inventory, ItemDrop.ItemData item)
         {
-            float stand;
             // A null result fails IsFood. An already stamped item keeps its value.
-            if (!s_crafting || !IsFood(item) || TryRead(item, out stand))
+            if (!s_crafting || !IsFood(item) || TryRead(item, out _))
             {
                 return;
             }
@@ -510,8 +509,7 @@ namespace LorsaVel.Talented
             // not restrict its stacking.
             if (s_crafting)
             {
-                float stand;
-                if (IsFood(item) && !TryRead(item, out stand))
+                if (IsFood(item) && !TryRead(item, out _))
                 {
                     Write(item, s_craftPlateau);
                 }

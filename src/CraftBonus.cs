@@ -37,7 +37,7 @@ namespace LorsaVel.Talented
         {
             List<CodeInstruction> code = new List<CodeInstruction>(instructions);
             FieldInfo amount = AccessTools.Field(typeof(InventoryGui), "m_craftBonusAmount");
-            MethodInfo per = AccessTools.Method(typeof(CraftBonus), nameof(CraftBonus.PerCraft));
+            MethodInfo perCraft = AccessTools.Method(typeof(CraftBonus), nameof(CraftBonus.PerCraft));
 
             // m_craftBonusAmount; add; a local at i + 2; the same local again at i + 4, which is
             // replaced by ldarg.0; call PerCraft.
@@ -64,12 +64,12 @@ namespace LorsaVel.Talented
                 code[i + 4] = load;
                 // ldarg.0 pushes the InventoryGui. PerCraft takes it and leaves the int where the
                 // local's value was.
-                code.Insert(i + 5, new CodeInstruction(OpCodes.Call, per));
+                code.Insert(i + 5, new CodeInstruction(OpCodes.Call, perCraft));
                 return code;
             }
 
             // The method is returned unchanged.
-            Talented.TalentedPlugin.Log.LogError(
+            TalentedPlugin.Log.LogError(
                 "CraftBonus: the bonus block was not found in DoCrafting; a bonus craft will grant one item, as in vanilla.");
             return code;
         }

@@ -77,11 +77,11 @@ namespace LorsaVel.Talented
             if (zdo == null) return;
 
             // A fire that has no recorded level yet takes its builder's.
-            Player waker = BuildWear.Builder;
+            Player builder = BuildWear.Builder;
             // -1 means no level recorded yet. Only the first wake while BuildWear.Builder is set
             // stamps a level, and later wakes keep the stored value.
-            if (waker != null && zdo.GetFloat(CraftingKey, -1f) < 0f)
-                zdo.Set(CraftingKey, waker.GetSkillLevel(Skills.SkillType.Crafting));
+            if (builder != null && zdo.GetFloat(CraftingKey, -1f) < 0f)
+                zdo.Set(CraftingKey, builder.GetSkillLevel(Skills.SkillType.Crafting));
 
             // The level is recorded even with crafting disabled, so turning it on later uses the
             // stored value.
@@ -135,13 +135,13 @@ namespace LorsaVel.Talented
             }
 
             float crafting = player.GetSkillLevel(Skills.SkillType.Crafting);
-            float atHand = zdo.GetFloat(CraftingKey, -1f);
+            float recorded = zdo.GetFloat(CraftingKey, -1f);
 
             // The level only ever rises. An unrecorded fire (-1) takes any level, even 0, while an
             // equal or lower level is ignored.
-            if (crafting <= atHand)
+            if (crafting <= recorded)
             {
-                Report($"{summary} tended at crafting {crafting:0.#}, already marked {atHand:0.#} - left alone");
+                Report($"{summary} tended at crafting {crafting:0.#}, already marked {recorded:0.#} - left alone");
                 return;
             }
 
@@ -149,7 +149,7 @@ namespace LorsaVel.Talented
             view.ClaimOwnership();
             zdo.Set(CraftingKey, crafting);
 
-            Report($"{summary} tended at crafting {crafting:0.#}, was {atHand:0.#}");
+            Report($"{summary} tended at crafting {crafting:0.#}, was {recorded:0.#}");
             Apply(fire);
         }
 

@@ -47,7 +47,7 @@ namespace LorsaVel.Talented
             foreach (var slot in foods)
             {
                 ItemDrop.ItemData.SharedData shared = slot.m_item.m_shared;
-                float given = CookPlateau.Stored(player, slot.m_name);
+                float plateau = CookPlateau.Stored(player, slot.m_name);
                 // This is the fraction of the food's life still left, clamped to 0..1.
                 float life = Mathf.Clamp01(slot.m_time / shared.m_foodBurnTime);
                 // Vanilla's share is life to the power 0.3. With half the life left, 0.5^0.3 ≈
@@ -55,10 +55,10 @@ namespace LorsaVel.Talented
                 float vanillaShare = Mathf.Pow(life, 0.3f);
                 // A food counts as full while its remaining life is at least 1 - plateau. With a
                 // 0.25 plateau it stays full until 75% of its life is left.
-                bool full = given > 0f && life >= 1f - given;
+                bool full = plateau > 0f && life >= 1f - plateau;
 
                 Write(context,
-                    $"  {CookPlateau.Name(shared)}   " + (given > 0f ? CookPlateau.Percent(given) + " plateau" : "no plateau")
+                    $"  {CookPlateau.Name(shared)}   " + (plateau > 0f ? CookPlateau.Percent(plateau) + " plateau" : "no plateau")
                     + $"   {CookPlateau.Minutes(slot.m_time):0.#} of {CookPlateau.Minutes(shared.m_foodBurnTime):0.#} min left"
                     + (full ? "   AT FULL VALUE" : ""));
                 Write(context,
@@ -90,20 +90,20 @@ namespace LorsaVel.Talented
                 if (shown == 0) Write(context, "  -- food you are carrying --");
                 shown++;
 
-                float given;
+                float plateau;
                 // A false read becomes null, which Details reports as "no plateau".
-                bool recorded = CookPlateau.TryRead(slot, out given);
+                bool recorded = CookPlateau.TryRead(slot, out plateau);
                 Write(context, $"  {slot.m_stack}x {CookPlateau.Name(shared)}   "
-                    + Details(recorded ? given : (float?)null));
+                    + Details(recorded ? plateau : (float?)null));
             }
         }
 
-        private static string Details(float? given)
+        private static string Details(float? plateau)
         {
-            if (given == null)
+            if (plateau == null)
                 return "no plateau - cooked before the mod, by someone else, or found in the world";
 
-            return $"{CookPlateau.Percent(given.Value)} plateau";
+            return $"{CookPlateau.Percent(plateau.Value)} plateau";
         }
 
         private static void Write(Terminal context, string line)

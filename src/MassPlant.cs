@@ -279,10 +279,10 @@ namespace LorsaVel.Talented
             {
                 return;
             }
-            StringBuilder says = new StringBuilder();
+            StringBuilder verdicts = new StringBuilder();
             for (int i = 0; i < plan.Count; i++)
             {
-                says.Append(i == 0 ? "[vanilla " : " [").Append(plan[i].Status).Append(']');
+                verdicts.Append(i == 0 ? "[vanilla " : " [").Append(plan[i].Status).Append(']');
             }
             // The count includes the game's own plant, e.g. five cells with three plantable extras
             // logs "4 of 5 cells".
@@ -292,7 +292,7 @@ namespace LorsaVel.Talented
                     + ExtraStamina(player).ToString("0.0") + " stamina each")
                 + ", farming " + FarmingLevel(player).ToString("0.0")
                 + ", ring of " + PlantShape.Available(FarmingLevel(player)).Count + " - "
-                + says);
+                + verdicts);
         }
 
         /// <summary>Raises the skill of the piece table, first paying off any debt left by
@@ -361,7 +361,7 @@ namespace LorsaVel.Talented
             GameObject held = s_ghost(player);
             string heldName = s_ghostLast(player);
             int snap = s_manualSnapPoint(player);
-            int pick = s_placeRotation(player);
+            int rotation = s_placeRotation(player);
 
             s_borrowing = true;
             try
@@ -377,7 +377,7 @@ namespace LorsaVel.Talented
                 s_ghost(player) = held;
                 s_ghostLast(player) = heldName;
                 s_manualSnapPoint(player) = snap;
-                s_placeRotation(player) = pick;
+                s_placeRotation(player) = rotation;
                 s_borrowing = false;
             }
         }

@@ -102,10 +102,10 @@ namespace LorsaVel.Talented
                 return;
             }
 
-            var chance = TalentedPlugin.Settings.PathDungeonMaxBonusRolls.Value;
+            var maxRolls = TalentedPlugin.Settings.PathDungeonMaxBonusRolls.Value;
             var level = Player.m_localPlayer.GetSkillLevel(PathSkill.Skill);
             float rolls, draw;
-            var extra = BonusRoll.Count(level, chance, out rolls, out draw);
+            var extra = BonusRoll.Count(level, maxRolls, out rolls, out draw);
             // With 2.35 rolls, whole is 2 and extraChance is 0.35. Both only feed the log line.
             int whole = (int)rolls;
             float extraChance = rolls - whole;
@@ -126,17 +126,17 @@ namespace LorsaVel.Talented
         /// level, rounded down and paid without a roll.</summary>
         private static void PayShare(GameObject prefab, Vector3 at, string name, int amount)
         {
-            var fraction = TalentedPlugin.Settings.PathDungeonStackPercent.Value;
-            // Clamping keeps the share at most fraction percent of the amount, whatever the skill
+            var percent = TalentedPlugin.Settings.PathDungeonStackPercent.Value;
+            // Clamping keeps the share at most that percentage of the amount, whatever the skill
             // level.
             var level = Mathf.Clamp(Player.m_localPlayer.GetSkillLevel(PathSkill.Skill), 0f, 100f);
             // With 5 picked, level 80 and 50%, the share is 5 * 80 * 50 / 10000 = 2.0, which pays
             // 2. With 3 picked, level 50 and 40%, it is 0.6, which pays nothing.
-            var shares = amount * level * fraction / 10000.0;
+            var shares = amount * level * percent / 10000.0;
             // The small epsilon stops a share like 1.9999999 from rounding down to 1.
             int whole = (int)Math.Floor(shares + 1e-9);
 
-            Report(string.Format("{0}: picked {1}, Pathfinding {2:0.#} of {3:0.#}% ", name, amount, level, fraction)
+            Report(string.Format("{0}: picked {1}, Pathfinding {2:0.#} of {3:0.#}% ", name, amount, level, percent)
                 + string.Format("-> {0:0.000} rounded down -> {1} item(s), paid outright", shares, whole));
             if (whole <= 0) return;
 

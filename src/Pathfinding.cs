@@ -142,9 +142,9 @@ namespace LorsaVel.Talented
             // When no child has the component, any one in the scene within the exterior radius
             // counts, but never within less than 10 m. This scans every object of the type.
             float range = Mathf.Max(location.m_exteriorRadius, 10f);
-            foreach (T stone in Object.FindObjectsOfType<T>())
+            foreach (T found in Object.FindObjectsOfType<T>())
             {
-                if (stone != null && Utils.DistanceXZ(stone.transform.position, pos) <= range)
+                if (found != null && Utils.DistanceXZ(found.transform.position, pos) <= range)
                 {
                     return true;
                 }

@@ -29,18 +29,18 @@ namespace LorsaVel.Talented
         /// </summary>
         internal static void Apply(Plant plant)
         {
-            var zInstance = plant.GetComponent<ZNetView>();
-            if (zInstance == null) return;
-            var zInstanceData = zInstance.GetZDO();
-            if (zInstanceData == null) return;
+            var view = plant.GetComponent<ZNetView>();
+            if (view == null) return;
+            var zdo = view.GetZDO();
+            if (zdo == null) return;
 
             // The level is recorded only when the plant awakes inside the local player's
             // PlacePiece. On later loads the planter is null and the saved value is read back.
             if (s_planter != null)
-                zInstanceData.Set(SkillKey, s_planter.GetSkillLevel(Skills.SkillType.Farming));
+                zdo.Set(SkillKey, s_planter.GetSkillLevel(Skills.SkillType.Farming));
 
             // -1 marks a plant with no recorded level.
-            float planted = zInstanceData.GetFloat(SkillKey, -1f);
+            float planted = zdo.GetFloat(SkillKey, -1f);
             if (planted < 0f) return; // not one of this mod's plants, vanilla behaviour
 
             if (!TalentedPlugin.Settings.PlantingEnabled.Value) return;

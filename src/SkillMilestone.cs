@@ -142,32 +142,32 @@ namespace LorsaVel.Talented {
       }
       List<string> fresh = null;
       List<string> again = null;
-      foreach (var unlock in GrantsFor(skill)) {
-        if (!unlock.Enabled()) {
-          Report(skill + " " + (int)level + ": " + unlock.Name
+      foreach (var grant in GrantsFor(skill)) {
+        if (!grant.Enabled()) {
+          Report(skill + " " + (int)level + ": " + grant.Name
             + " is switched off");
           continue;
         }
-        int now = unlock.Rungs(level);
+        int now = grant.Rungs(level);
         // level is the new level, so a crossing shows up as a rung count that rose over the last
         // point.
-        int before = unlock.Rungs(level - 1f);
+        int before = grant.Rungs(level - 1f);
         if (now <= before) {
-          Report(skill + " " + (int)level + ": " + unlock.Name + " still at " + now
+          Report(skill + " " + (int)level + ": " + grant.Name + " still at " + now
             + ", nothing crossed");
           continue;
         }
         // The && keeps quiet grants from writing custom data. A loud grant that was seen before
         // goes to the card instead.
-        bool first = unlock.Loud && FirstTime(player, skill, unlock, now);
+        bool first = grant.Loud && FirstTime(player, skill, grant, now);
         // Both lists start null and are created on first use; Shout and Card treat null as nothing
         // to say.
         var bucket = first ? (fresh = fresh ?? new List<string>())
           : (again = again ?? new List<string>());
-        if (!bucket.Contains(unlock.Token)) {
-          bucket.Add(unlock.Token);
+        if (!bucket.Contains(grant.Token)) {
+          bucket.Add(grant.Token);
         }
-        Report(skill + " " + (int)level + ": " + unlock.Name + " " + before + " -> "
+        Report(skill + " " + (int)level + ": " + grant.Name + " " + before + " -> "
           + now + ", " + (first ? "centre" : "card"));
       }
       Shout(player, skill, level, fresh);
