@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 
 namespace LorsaVel.Talented

@@ -89,10 +89,6 @@ namespace UnityEngine
         public static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) => held.Contains(key);
     }
-
-    public static class Application
-    {
-    }
 }
 
 namespace TMPro
