@@ -176,16 +176,16 @@ namespace LorsaVel.Talented
             // Stops at whichever runs out first, the extra ghosts or the cells after the first.
             for (int i = 0; i < s_ghosts.Count && i + 1 < s_cells.Count; i++)
             {
-                GameObject cell = s_ghosts[i];
-                if (cell == null)
+                GameObject extra = s_ghosts[i];
+                if (extra == null)
                 {
                     continue;
                 }
-                PlantCell c = s_cells[i + 1];
-                cell.transform.position = c.Pos;
-                cell.transform.rotation = ghost.transform.rotation;
-                cell.SetActive(true);
-                cell.GetComponent<Piece>()?.SetInvalidPlacementHeightlight(!c.Plantable);
+                PlantCell cell = s_cells[i + 1];
+                extra.transform.position = cell.Pos;
+                extra.transform.rotation = ghost.transform.rotation;
+                extra.SetActive(true);
+                extra.GetComponent<Piece>()?.SetInvalidPlacementHeightlight(!cell.Plantable);
             }
         }
 
@@ -327,9 +327,9 @@ namespace LorsaVel.Talented
             if (s_ghosts.Count == extra && s_ghostSource == source.name)
             {
                 bool kept = true;
-                foreach (GameObject cell in s_ghosts)
+                foreach (GameObject ghost in s_ghosts)
                 {
-                    kept = kept && cell != null;
+                    kept = kept && ghost != null;
                 }
                 if (kept)
                 {
